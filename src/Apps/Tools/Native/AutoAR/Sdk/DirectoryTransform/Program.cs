@@ -373,7 +373,7 @@ namespace DirectoryTransform
                                 includedPath = Path.Combine(includedPath, sourceAttribute.Value);
                                 includedPath = Path.GetFullPath(includedPath);
                                 sourceAttribute.Value = includedPath.Replace(sourceRoot, "");
-                                if (sourceAttribute.Value.StartsWith("\\"))
+                                if (sourceAttribute.Value.StartsWith(Path.DirectorySeparatorChar))
                                 {
                                     sourceAttribute.Value = sourceAttribute.Value.Remove(0, 1);
                                 }
