@@ -127,8 +127,10 @@ namespace DirectoryTransform.Tests
         [Fact]
         public void FileMapping_CopiesRenamedFileAndWarnsOfOrphans()
         {
-            Assert.Equal(0, RunMap("<Directory source=\"docs\" allowOrphans=\"false\"><File name=\"readme.txt\" destination=\"doc/README.txt\"/></Directory>"));
+            Assert.Equal(0, RunMap("<Directory source=\"docs\" allowOrphans=\"false\"><File name=\"readme.txt\" destination=\"doc/README.txt\"/>" +
+                "<File name=\"readme.txt\" destination=\"doc/copy/README.txt\"/></Directory>"));
             Assert.Equal("readme", Read("DeployedSDK/doc/README.txt"));
+            Assert.Equal("readme", Read("DeployedSDK/doc/copy/README.txt"));
             Assert.False(Exists("DeployedSDK/doc/extra.txt"));
             Assert.Contains("Warning - File \"docs/extra.txt\" not mapped", _output);
         }
@@ -254,7 +256,7 @@ namespace DirectoryTransform.Tests
                 top = Path.GetDirectoryName(top);
             }
 
-            Assert.Equal(0, RunMap("<Directory source=\"lib\" destination=\"include\" recursive=\"true\"/>",
+            Assert.Equal(0, RunMap("<Directory source=\"lib\" destination=\"include\" recursive=\"true\"/><Directory source=\"lib\" destination=\"copy\"/>",
                 "GenerateSources=true", String.Format("P4Executable={0}", Path.Combine(top, "stubs", "p4"))));
             Assert.Contains(Path.Combine(source, "lib", "sub", "b.h"), File.ReadAllLines(Path.Combine(_work, "Sources.txt")));
             Assert.Equal("//depot/lib/a.h", ReportValue("TransformResults.xml", "//File[@Name='a.h']/SourcePaths/Path/@Value"));

@@ -289,7 +289,7 @@ namespace DirectoryTransform
                             string clientPath = match.Groups["ClientPath"].Value;
                             string p4Path = match.Groups["P4Path"].Value;
                             int revision = Int32.Parse(match.Groups["Revision"].Value);
-                            _p4SourceMappings.Add(clientPath.ToLower(), new KeyValuePair<string, int>(p4Path, revision));
+                            _p4SourceMappings[clientPath.ToLower()] = new KeyValuePair<string, int>(p4Path, revision);
                         }
                     }
                 }
@@ -502,7 +502,7 @@ namespace DirectoryTransform
                     continue;
                 }
 
-                explicitMappings.Add(nameAttribute.Value, destinationAttribute.Value);
+                explicitMappings[nameAttribute.Value] = destinationAttribute.Value;
 
                 if (!_destinationFileMap.ContainsKey(destinationAttribute.Value))
                 {
