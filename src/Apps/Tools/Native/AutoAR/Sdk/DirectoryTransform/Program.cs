@@ -315,7 +315,7 @@ namespace DirectoryTransform
             try
             {
                 directory = Path.Combine(sourceRoot, relativeDirectory);
-                mapDoc.Load(Path.Combine(directory, @fileName));
+                mapDoc.Load(Path.Combine(directory, fileName));
             }
             catch (System.Exception ex)
             {
@@ -697,7 +697,7 @@ namespace DirectoryTransform
             AddMessages(reportNode);
             AddDirectories(reportNode, p4Mapping);
 
-            doc.Save(@path);
+            doc.Save(path);
         }
 
         /////////////////////////////////////////////////////////////////////////
