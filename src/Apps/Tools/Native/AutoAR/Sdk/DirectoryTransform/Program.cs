@@ -621,8 +621,7 @@ namespace DirectoryTransform
             List<string> relExcludePaths = new List<string>();
             foreach (string excludePath in excludePaths)
             {
-                string relPath = excludePath;
-                relExcludePaths.Add(Path.Combine(_destinationRootDirectory, relPath).ToLower());
+                relExcludePaths.Add(Path.Combine(_destinationRootDirectory, excludePath).ToLower());
             }
 
             // iterate over included paths
@@ -639,8 +638,7 @@ namespace DirectoryTransform
                     bool excluded = false;
                     foreach (string relExcludePath in relExcludePaths)
                     {
-                        string p = relExcludePath;
-                        if (lowerFilePath.StartsWith(p))
+                        if (lowerFilePath.StartsWith(relExcludePath))
                         {
                             excluded = true;
                             break;
@@ -666,16 +664,14 @@ namespace DirectoryTransform
             }
 
             // display duplicate files
-            foreach (string key in fileHits.Keys)
+            foreach (string fileName in fileHits.Keys)
             {
-                string fileName = key;
-                if (fileHits[key].Count > 1)
+                if (fileHits[fileName].Count > 1)
                 {
                     _warnings.Add(String.Format("Warning - file \"{0}\" found in multiple locations", fileName));
-                    foreach (string location in fileHits[key])
+                    foreach (string location in fileHits[fileName])
                     {
-                        string filePath = location;
-                        _warnings.Add(String.Format("Warning -     {0}", filePath));
+                        _warnings.Add(String.Format("Warning -     {0}", location));
                     }
                 }
             }
